@@ -239,6 +239,10 @@ internal sealed class FrameOutput
         // paired only with a successful begin.
         if (next == 0) { unregister.Invoke(alarms, new object[] { tick }); if (preciseTimer) { timeEndPeriod(1); preciseTimer = false; } }
         else { if (!preciseTimer) preciseTimer = timeBeginPeriod(1) == 0; register.Invoke(alarms, new object[] { next, tick }); }
+        // Start and Tick schedule from different threads, so the other call may have changed the
+        // period in between and registered before this call; the current period is applied again.
+        lock (sync) { if (next == interval) return; interval = -1; }
+        Schedule();
     }
     private void Report(Output output, string state)
     {

@@ -154,7 +154,7 @@ internal static class Program {
                         continue;
                     }
                     if (line == "MATRIX-STOP") {
-                        if (pattern != null) pattern.Stop();
+                        if (pattern != null) { pattern.Stop(); pattern = null; }
                         continue;
                     }
                     int number, value;
@@ -164,7 +164,7 @@ internal static class Program {
                     if (fields.Length != 3 || !int.TryParse(fields[1], out number) || !int.TryParse(fields[2], out value) || number < 1 || number > 9999 || value < 0 || value > 255) throw new ArgumentException("Invalid DOF command.");
                     if (fields[0] != "SET" && fields[0] != "PULSE") throw new ArgumentException("Unknown DOF command.");
                     Set(number, value);
-                    if (fields[0] == "PULSE") Pulses[number] = DateTime.UtcNow.AddMilliseconds(500);
+                    if (fields[0] == "PULSE") Pulses[number] = DateTime.UtcNow.AddMilliseconds(500); else Pulses.Remove(number);
                 }
             }
             return 0;

@@ -66,6 +66,14 @@ internal sealed class Helper : IDisposable {
         if (!Wait(line => missing.Remove(line) && missing.Count == 0)) throw new Xunit.Sdk.XunitException("No error lines " + string.Join(", ", missing));
     }
     /// <summary>
+    /// The standard error lines read up to and including last.
+    /// </summary>
+    internal List<string> ErrorsUntil(string last) {
+        List<string> lines = new List<string>();
+        if (!Wait(line => { lines.Add(line); return line == last; })) throw new Xunit.Sdk.XunitException("No error line " + last);
+        return lines;
+    }
+    /// <summary>
     /// Reads standard error until the LED outputs satisfy done.
     /// </summary>
     internal void Until(Func<bool> done) { if (!done() && !Wait(line => done())) throw new Xunit.Sdk.XunitException("The LED outputs never reached the expected state"); }

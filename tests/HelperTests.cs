@@ -76,6 +76,12 @@ public class HelperTests {
         helper.Error("DOF\tL7=255");
         helper.Error("DOF\tL7=0");
         Assert.InRange(clock.ElapsedMilliseconds, 450, 3000);
+        // A SET within the half second replaces the pulse, so the output keeps the set value.
+        helper.Send("PULSE\t8\t255", "SET\t8\t100");
+        helper.Error("DOF\tL8=100");
+        Thread.Sleep(700);
+        helper.Send("SET\t6\t1");
+        Assert.DoesNotContain("DOF\tL8=0", helper.ErrorsUntil("DOF\tL6=1"));
     }
 
     [Theory]
