@@ -23,7 +23,7 @@ internal sealed class FrameOutput
     /// The highest int value, used as the key of the layer this class takes on each toy, so that
     /// the layer sorts above any other.
     /// </summary>
-    private const int LayerNumber = 2147483647;
+    private const int LayerNumber = int.MaxValue;
     /// <summary>
     /// The pinball, cabinet and alarm objects are reached only by reflection, so every call made on
     /// them is late-bound.

@@ -15,7 +15,7 @@ internal sealed class MatrixPattern {
     /// Layer key used both to claim and to remove the pattern's layer; if the toy already has a
     /// layer under this key, Tick refuses to draw.
     /// </summary>
-    private const int LayerNumber = 2147483647;
+    private const int LayerNumber = int.MaxValue;
     private readonly object pinball, cabinet, toy, alarms;
     private readonly MethodInfo register, unregister, signal;
     private readonly Action tick;
