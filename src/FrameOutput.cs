@@ -331,7 +331,7 @@ internal sealed class FrameOutput
                     // A toy that already has layers is refused, so table effects are never
                     // overwritten.
                     if ((int)Get(output.Layers, "Count") != 0) throw new InvalidOperationException("Toy already has effect layers. Use a dedicated toy with no table effects.");
-                    output.Layer = (System.Array)output.Toy.GetType().GetMethod("GetLayer").Invoke(output.Toy, new object[] { LayerNumber });
+                    output.Layer = (Array)output.Toy.GetType().GetMethod("GetLayer").Invoke(output.Toy, new object[] { LayerNumber });
                     output.Colors = new object[output.Width * output.Height];
                     // Colors caches the layer's color objects in row-major order: pixel (x, y) is
                     // at index y × width + x, matching the payload's pixel order. Each starts
@@ -387,6 +387,6 @@ internal sealed class FrameOutput
         /// Sequence is the latest accepted frame and SubmittedSequence the latest painted one,
         /// where -1 means none. A Next of 0 means the frame schedule has not started.
         /// </summary>
-        public string Id; public object Toy; public object Layers; public System.Array Layer; public object[] Colors; public PropertyInfo Brightness; public int? OriginalBrightness; public int Width, Height, Fps; public bool Stopping, LimitedPreview, AmbientPreview, OverrideBrightness, PendingBrightnessOverride; public byte[] Pending; public long Session, Submitted, Dropped; public double Received, Started, Next, Report; public string Error = ""; public long Sequence = -1, SubmittedSequence = -1; public string LastSubmitted = "";
+        public string Id; public object Toy; public object Layers; public Array Layer; public object[] Colors; public PropertyInfo Brightness; public int? OriginalBrightness; public int Width, Height, Fps; public bool Stopping, LimitedPreview, AmbientPreview, OverrideBrightness, PendingBrightnessOverride; public byte[] Pending; public long Session, Submitted, Dropped; public double Received, Started, Next, Report; public string Error = ""; public long Sequence = -1, SubmittedSequence = -1; public string LastSubmitted = "";
     }
 }

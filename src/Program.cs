@@ -77,7 +77,7 @@ internal static class Program {
     }
 
     public static int Main(string[] args) {
-        System.Threading.Mutex mutex = new System.Threading.Mutex(false, @"Local\RetroPinJuke.DOF");
+        Mutex mutex = new Mutex(false, @"Local\RetroPinJuke.DOF");
         bool owned = false;
         Timer watchdog = null;
         try {
