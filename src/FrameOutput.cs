@@ -295,7 +295,7 @@ internal sealed class FrameOutput
                 // layer is removed, so the LEDs are actually driven dark.
                 foreach (object color in output.Colors) { red.Invoke(color, 0); green.Invoke(color, 0); blue.Invoke(color, 0); alpha.Invoke(color, 255); }
                 update.Invoke(cabinet, null);
-                var removeLayer = output.Layers.GetType().GetMethod("Remove", new[] { typeof(int) }); removeLayer.Invoke(output.Layers, new object[] { LayerNumber });
+                output.Layers.GetType().GetMethod("Remove", new[] { typeof(int) }).Invoke(output.Layers, new object[] { LayerNumber });
             }
             else { output.Error = "Owned layer was replaced; the replacement was not modified."; }
             output.Layer = null;

@@ -65,8 +65,7 @@ internal sealed class MatrixPattern {
                 if (layer != null) {
                     for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) layer.SetValue(palette[0], x, y);
                     cabinet.GetType().GetMethod("Update", Type.EmptyTypes).Invoke(cabinet, null);
-                    MethodInfo remove = layers.GetType().GetMethod("Remove", new[] { typeof(int) });
-                    remove.Invoke(layers, new object[] { LayerNumber });
+                    layers.GetType().GetMethod("Remove", new[] { typeof(int) }).Invoke(layers, new object[] { LayerNumber });
                     layer = null;
                 }
                 Console.WriteLine("POC_STOPPED\t" + frames);
