@@ -70,10 +70,10 @@ internal static class Discovery {
         // Outputs without an int Number are skipped, and duplicate numbers count once.
         foreach (object output in outputs) { int? number = Number(output, "Number"); if (number != null) available.Add(number.Value); }
         entry["controllerOutputCount"] = available.Count;
-        int? firstObject = Number(toy, "FirstLedNumber");
+        int? firstLed = Number(toy, "FirstLedNumber");
         // LED n starts at channel (n-1)*3+1; a missing FirstLedNumber gives 0, which the next
         // check rejects. Example: FirstLedNumber 11 with 256 pixels covers channels 31 to 798.
-        long first = firstObject == null ? 0 : ((long)firstObject.Value - 1) * 3 + 1;
+        long first = firstLed == null ? 0 : ((long)firstLed.Value - 1) * 3 + 1;
         long last = first + (long)pixels * 3 - 1;
         // Also fails when the pixels need more channels than the controller has distinct outputs.
         if (first <= 0 || last > int.MaxValue || (long)pixels * 3 > available.Count) { entry["issue"] = "Configured RGB pixel range exceeds the controller's initialised output capacity."; return entry; }

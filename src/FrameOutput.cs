@@ -202,11 +202,11 @@ internal sealed class FrameOutput
             if (other == toy || other.GetType().FullName != "DirectOutput.Cab.Toys.Hardware.LedStrip" || (string)Get(other, "OutputControllerName") != (string)data["controller"]) continue;
             var otherData = Discovery.Device(other, cabinet, pinball.GetType().Assembly);
             if (!(bool)otherData["supportsPixelFrames"]) continue;
-            long otherFirstLED = (int)Get(other, "FirstLedNumber");
-            long otherLastLED = otherFirstLED + (long)(int)Get(other, "Width") * (int)Get(other, "Height") - 1;
+            long otherFirstLed = (int)Get(other, "FirstLedNumber");
+            long otherLastLed = otherFirstLed + (long)(int)Get(other, "Width") * (int)Get(other, "Height") - 1;
             // Two inclusive ranges overlap exactly when each one starts at or before the other's
             // end.
-            if (firstLed <= otherLastLED && otherFirstLED <= lastLed) throw new ArgumentException("Another LedStrip toy overlaps this device's configured LED range.");
+            if (firstLed <= otherLastLed && otherFirstLed <= lastLed) throw new ArgumentException("Another LedStrip toy overlaps this device's configured LED range.");
         }
         // The Brightness property is resolved before the reservation, so an unsupported DOF build
         // rejects the start.
@@ -346,7 +346,7 @@ internal sealed class FrameOutput
                 // Next moves forward in whole intervals past now, so a late tick skips missed
                 // slots instead of bursting. For example, at 30 fps (33.3 ms) with Next = 100 and
                 // now = 170, floor(70/33.3) + 1 = 3 gives Next = 200.
-                lock (sync) if (now >= output.Next && output.Pending != null) { overrideBrightness |= output.PendingBrightnessOverride; payload = output.Pending; output.Pending = null; sequence = output.Sequence; double interval = 1000.0 / output.Fps; output.Next = output.Next == 0 ? now + interval : output.Next + (Math.Floor((now - output.Next) / interval) + 1) * interval; }
+                lock (sync) if (now >= output.Next && output.Pending != null) { overrideBrightness |= output.PendingBrightnessOverride; payload = output.Pending; output.Pending = null; sequence = output.Sequence; double frameInterval = 1000.0 / output.Fps; output.Next = output.Next == 0 ? now + frameInterval : output.Next + (Math.Floor((now - output.Next) / frameInterval) + 1) * frameInterval; }
                 if (payload != null)
                 {
                     // A session-wide override or the frame's own flag enables full brightness.
